@@ -23,6 +23,13 @@ partial class StreamConfiguration
             custom = File.Exists(position) ? Validate(File.ReadAllText(position)) : null;
         }
     }
+    static string ReadSettings(string directory)
+    {
+        string file = Path.Combine(directory, "stream-settings-v1.json");
+        if (!File.Exists(file)) return "player,projections,rounds,mirror";
+        Dictionary<string, bool> values = new JavaScriptSerializer().Deserialize<Dictionary<string, bool>>(File.ReadAllText(file));
+        return string.Join(",", new[] { "player", "projections", "rounds", "mirror" }.Where(name => values.ContainsKey(name) && values[name]).ToArray());
+    }
     static Dictionary<string, double[]> Validate(string json)
     {
         Dictionary<string, double[]> value = new JavaScriptSerializer().Deserialize<Dictionary<string, double[]>>(json);

@@ -144,7 +144,7 @@ class StreamSession
                 receipt = fetch(request);
             else
             {
-                HttpWebRequest http = (HttpWebRequest)WebRequest.Create("https://ratings.example/api/desktop/rating-receipts");
+                HttpWebRequest http = (HttpWebRequest)WebRequest.Create(Program.RatingsService + "/api/desktop/rating-receipts");
                 http.Method = "POST";
                 http.ContentType = "application/json";
                 http.Timeout = 5000; http.ReadWriteTimeout = 5000;

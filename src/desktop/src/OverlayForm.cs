@@ -156,6 +156,7 @@ internal sealed partial class OverlayForm : Form {
     private bool loadingProcessCompatible;
     private DateTime nextLocalIdentityUtc=DateTime.MinValue;
     private string localIdentityGame;
+    private string loggedRoster,loggedEvents;
     internal OverlayForm(bool demoMode){ this.demoMode=demoMode; Text="VelneRel Team Overlay"; FormBorderStyle=FormBorderStyle.None; ShowInTaskbar=false; TopMost=true; BackColor=Color.Magenta; TransparencyKey=Color.Magenta; Rectangle screen=Screen.PrimaryScreen.Bounds; ClientSize=screen.Size; StartPosition=FormStartPosition.Manual; header.SetBounds(14,8,1222,24); header.Font=new Font("Segoe UI Semibold",10.5f,FontStyle.Bold); header.ForeColor=Color.FromArgb(230,235,242); header.BackColor=demoMode ? Color.FromArgb(15,24,37) : Color.Transparent; header.TextAlign=ContentAlignment.MiddleCenter; Controls.Add(header);
         for(int i=0;i<cards.Length;i++){ cards[i]=new Label(); cards[i].SetBounds(14+i*204,38,194,84); cards[i].Font=new Font("Segoe UI",9,FontStyle.Regular); cards[i].ForeColor=Color.FromArgb(172,183,199); cards[i].BackColor=Color.FromArgb(22,31,44); cards[i].BorderStyle=BorderStyle.FixedSingle; cards[i].Padding=new Padding(7,5,7,4); Controls.Add(cards[i]); }
         projectionHeader.Font=new Font("Segoe UI Semibold",9.5f,FontStyle.Bold); projectionHeader.ForeColor=Color.FromArgb(229,235,244); projectionHeader.BackColor=Color.FromArgb(15,24,37); projectionHeader.TextAlign=ContentAlignment.MiddleCenter; Controls.Add(projectionHeader);
@@ -248,6 +249,55 @@ internal sealed partial class OverlayForm : Form {
         }
         arenaSessionAllowed=accepted;
         captureGateReason=accepted ? "arena-allowed" : "context-not-eligible";
+    }
+
+    private void PollArena(object ignored) {
+        if(Interlocked.Exchange(ref polling,1)!=0) return;
+        try {
+            string settingsPath=Path.GetFullPath(Path.Combine(Path.GetDirectoryName(Application.ExecutablePath),"..","in-game-overlay-settings-v1.json"));
+            if(File.Exists(settingsPath)) {
+                var settings=(Dictionary<string,object>)json.DeserializeObject(File.ReadAllText(settingsPath)); object value;
+                if(settings.TryGetValue("visible",out value)) nativeOverlayVisible=Convert.ToBoolean(value);
+                lock(gate) { if(settings.TryGetValue("projections",out value)) showProjectedResults=Convert.ToBoolean(value);
+                    if(settings.TryGetValue("roundCards",out value)) showRoundPlayerCards=Convert.ToBoolean(value);
+                    if(settings.TryGetValue("halfTransparent",out value)) halfTransparent=Convert.ToBoolean(value); }
+            }
+            if(!arenaSessionAllowed) return;
+            string statsJson=GetLocalJson("gamestats"),rosterJson=GetLocalJson("playerlist"),eventsJson=GetLocalJson("eventdata");
+            if(statsJson==null||rosterJson==null||eventsJson==null) return;
+            var stats=(Dictionary<string,object>)json.DeserializeObject(statsJson);
+            object[] roster=(object[])json.DeserializeObject(rosterJson);
+            if(ArenaInference.OptionalString(stats,"gameMode")!="CHERRY"||!IsArenaRosterReady(roster)) return;
+            object[] events=(object[])((Dictionary<string,object>)json.DeserializeObject(eventsJson))["Events"];
+            double gameTime=Convert.ToDouble(stats["gameTime"]);
+            Program.GameTime=gameTime;
+            if(rosterJson!=loggedRoster) { loggedRoster=rosterJson; Program.GameLog("roster",new{roster}); }
+            if(eventsJson!=loggedEvents) { loggedEvents=eventsJson; Program.GameLog("events",events); }
+            lock(gate) {
+                if(!inference.MatchesRoster(roster)) inference.Reset(roster);
+                inference.Observe(roster,events,gameTime);
+                inference.SetVisiblePlayers(visibleImagePlayers,analyzedTeams);
+                snapshot=inference.Snapshot(analyzedTeams);
+                UpdateFallbackInference(roster,events,gameTime);
+                lastGameTime=gameTime;
+                if(!gameAvailable) { gameAvailable=true; projectionWaitingUntilUtc=DateTime.UtcNow.AddMinutes(10); Program.FailureDeadlineUtc=projectionWaitingUntilUtc; }
+            }
+            UpdatePartialTeams();
+            TryResolveTeamsAndProject();
+            if(finishScenarios!=null&&projectionTeams!=null&&eliminations.Observe(roster,projectionTeams,gameTime)) RefreshProjection();
+            if(livegameToken!=null&&DateTime.UtcNow>=nextLivegameHeartbeatUtc) {
+                string answer=Post(Program.VelneRelService+"/api/desktop/livegame-heartbeat",Encoding.UTF8.GetBytes(json.Serialize(new{livegame_token=livegameToken,game_id=arenaGameId,game_time=gameTime})),
+                    "application/json",new Dictionary<string,string>(),heartbeatRetry,arenaGameId);
+                if(answer!=null) { heartbeatRetry=new OverlayServiceRetry(); nextLivegameHeartbeatUtc=DateTime.UtcNow.AddSeconds(30); }
+            }
+            ArenaPlayer player=streamPlayer;
+            if(player!=null&&streamGameId==arenaGameId&&!player.Anonymous)
+                StreamOverlayServer.Publish(new{active=true,region,gameId=arenaGameId,riotId=player.RiotId,rating=player.Rating,playerRank=player.PlayerRank,division=player.Division,
+                    badges=player.Badges,playerHash=player.StreamPlayerHash,projectedChanges,possiblePlacements});
+        } catch(Exception exception) {
+            Program.Log("Live game poll failed",exception);
+            Program.GameLog("poll-error",new{exceptionType=exception.GetType().Name,stack=Program.DiagnosticStack(exception)});
+        } finally { Interlocked.Exchange(ref polling,0); }
     }
 
     private bool CanRecoverLoading(Dictionary<string,object> stats,Dictionary<string,object> events,Dictionary<string,object> evidence) {
@@ -447,7 +497,7 @@ internal sealed partial class OverlayForm : Form {
                 && ArenaInference.OptionalString(group.First(),"championName").Length<=100)
             .ToDictionary(group=>group.Key,group=>ArenaInference.OptionalString(group.First(),"championName"));
         string encodedLabels=string.Concat(json.Serialize(labels).Select(character=>character>127 ? "\\u"+((int)character).ToString("x4") : character.ToString()));
-        string responseText=Post("https://velnerel.example/api/desktop/arena-loading-screen",upload,"image/jpeg",
+        string responseText=Post(Program.VelneRelService+"/api/desktop/arena-loading-screen",upload,"image/jpeg",
             new Dictionary<string,string>{{"X-Arena-Async","true"},{"X-Arena-Champions",json.Serialize(champions)},{"X-Arena-Champion-Labels",encodedLabels},{"X-Arena-Review",analysisCorrections>0 ? "true":"false"},{"X-Arena-Review-Token",analysisCorrections>0 ? analysisReviewToken : ""}},currentRetry,requestedGame);
         if(responseText==null) return;
         var response=(Dictionary<string,object>)json.DeserializeObject(responseText);
@@ -481,7 +531,7 @@ internal sealed partial class OverlayForm : Form {
         string requestedGame=arenaGameId;
         if(!partialRatingsReady) {
             if(!partialCardsRetry.CanAttempt(DateTime.UtcNow)) return;
-            string responseText=Post("https://velnerel.example/api/desktop/arena-player-cards",
+            string responseText=Post(Program.VelneRelService+"/api/desktop/arena-player-cards",
                 Encoding.UTF8.GetBytes(json.Serialize(new { region=region,players=players.Select(player=>new{riotId=player.LookupId,champion=player.Champion,anonymous=player.Anonymous}).ToArray() })),
                 "application/json",new Dictionary<string,string>(),partialCardsRetry,requestedGame);
             if(responseText==null||requestedGame!=arenaGameId) return;
@@ -643,7 +693,7 @@ internal sealed partial class OverlayForm : Form {
             {"teams",teams.Select(team=>new Dictionary<string,object>{{"team_name",team.Key},{"players",
                 team.Value.Select(player=>new Dictionary<string,object>{{"riot_id",player.LookupId},{"champion",player.Champion},{"anonymous",player.Anonymous}}).ToArray()}}).ToArray()}};
         if(unnamed) payload["team_source"]="live-inference";
-        string responseText=Post("https://velnerel.example/api/desktop/arena-rating-projection",
+        string responseText=Post(Program.VelneRelService+"/api/desktop/arena-rating-projection",
             Encoding.UTF8.GetBytes(json.Serialize(payload)),"application/json",new Dictionary<string,string>{{"X-Arena-Local-Projection","true"}},currentRetry,requestedGame);
         if(requestedGame!=arenaGameId||!arenaSessionAllowed) return;
         if(responseText==null) { lock(gate) projectionStarted=false; return; }
