@@ -17,6 +17,8 @@ if [ -z "${DISPLAY:-}" ]; then
   export DISPLAY=:77
   sleep 1
 fi
+# Linux keeps the stream server's port for a minute after its last connections; Windows lets the program bind it again.
+for wait in $(seq 60); do ss -tan | grep -q ":18763 .*" || break; sleep 1; done
 echo "data folder: $data; display: $DISPLAY"
 python3 "$here/service/service.py" "$port" "$data/service-reports" &
 export VELNEREL_SERVICE_URL=http://127.0.0.1:$port ARENASWEATS_RATINGS_URL=http://127.0.0.1:$port

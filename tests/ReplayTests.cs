@@ -5,6 +5,9 @@ using System.Linq;
 using System.Web.Script.Serialization;
 using Xunit;
 
+// The tests share the program's per-user logs, as its threads do: they run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 public class ReplayTests
 {
     static readonly string[] Champions = { "Ahri", "Garen", "Lux", "Jinx", "Leona", "Zed", "Sona", "Darius", "Ezreal", "Annie", "Braum", "Yasuo", "Teemo", "Thresh", "Vayne", "Nami", "Riven", "Swain" };

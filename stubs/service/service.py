@@ -71,7 +71,8 @@ def receipt(request):
     row = next((row for row in MATCH["ratings"] if row["player_id"] == str(request.get("playerHash"))), None)
     if row is None:
         return {"available": False}
-    return {"available": True, "player_hash": row["player_id"], "rating_match_ids": request.get("matchIds", []), "rating": row["rating"],
+    # The stand-in's published rating is the match file's: none of the player's saved matches is counted in it yet.
+    return {"available": True, "player_hash": row["player_id"], "rating_match_ids": [], "rating": row["rating"],
             "player_rank": row["player_rank"], "league_rank": row["division"].capitalize() + " I"}
 
 
