@@ -2,7 +2,8 @@
 # Starts the program on a machine without Windows or League of Legends, with the stand-ins of stubs/: Xvfb (when no
 # display is set), the service stand-in, the program under Mono (arguments are passed on, such as --demo), then,
 # as the desktop app would, the League stand-in's match. The exe runs from <data folder>/overlay.
-# Settings: ARENA_DATA_FOLDER (default: a new temporary folder), ARENA_SERVICE_PORT (default 18090).
+# Settings: ARENA_DATA_FOLDER (default: a new temporary folder), ARENA_SERVICE_PORT (default 18090), LEAGUE_OPTIONS
+# (passed to league.py, such as --no-loading-screen).
 set -euo pipefail
 here=$(cd "$(dirname "$0")" && pwd)
 top=$(dirname "$here")
@@ -24,5 +25,5 @@ python3 "$here/service/service.py" "$port" "$data/service-reports" &
 export VELNEREL_SERVICE_URL=http://127.0.0.1:$port ARENASWEATS_RATINGS_URL=http://127.0.0.1:$port
 mono "$data/overlay/ArenaSweatsOverlay.exe" "$@" &
 sleep 3
-python3 "$here/league/league.py" "$data" &
+python3 "$here/league/league.py" "$data" ${LEAGUE_OPTIONS:-} &
 wait -n

@@ -8,7 +8,8 @@ Plays the one Arena match of match.json beside this file:
 - the Live Client Data API on https://127.0.0.1:2999 with a self-signed certificate made at start;
 - the desktop app's arena-game-context.json, written every second into the data folder.
 
-Usage: league.py <data folder>
+Usage: league.py <data folder> [--no-loading-screen]
+(--no-loading-screen: the window shows the game scene while loading, as when the loading screen is never seen.)
 """
 import colorsys
 import ctypes
@@ -302,7 +303,7 @@ def main():
         held = keys.raw[tab // 8] & (1 << (tab % 8))
         time_now = game_time()
         pairing = local_pairing(time_now or 0)
-        if elapsed() < MATCH["loadingSeconds"]:
+        if elapsed() < MATCH["loadingSeconds"] and "--no-loading-screen" not in sys.argv:
             wanted, draw = "loading", loading_screen
         elif held and pairing:
             wanted, draw = "tab-" + ">".join(pairing), lambda: scoreboard(pairing)
