@@ -143,7 +143,7 @@ static int copy_utf16(const char *text, uint16_t *target, int size) {
     return length;
 }
 
-int GetClassNameW(void *handle, uint16_t *name, int size) {
+int GetClassName(void *handle, uint16_t *name, int size) {
     XClassHint hint = { NULL, NULL };
     BEGIN(0);
     Window window = top_level((Window)handle);
@@ -153,9 +153,7 @@ int GetClassNameW(void *handle, uint16_t *name, int size) {
     END(length);
 }
 
-int GetClassName(void *handle, uint16_t *name, int size) { return GetClassNameW(handle, name, size); }
-
-int GetWindowTextW(void *handle, uint16_t *text, int size) {
+int GetWindowText(void *handle, uint16_t *text, int size) {
     Atom type; int format; unsigned long items, after; unsigned char *data = NULL; char *plain = NULL;
     BEGIN(0);
     Window window = top_level((Window)handle);
@@ -169,8 +167,6 @@ int GetWindowTextW(void *handle, uint16_t *text, int size) {
     if (plain) XFree(plain);
     END(length);
 }
-
-int GetWindowText(void *handle, uint16_t *text, int size) { return GetWindowTextW(handle, text, size); }
 
 int GetClientRect(void *handle, RECT *rect) {
     Window root; int x, y; unsigned int width, height, border, depth;
@@ -242,18 +238,16 @@ int SetWindowPos(void *handle, void *after, int x, int y, int width, int height,
     END(window && !failed);
 }
 
-int GetWindowLongW(void *handle, int index) {
+int GetWindowLong(void *handle, int index) {
     BEGIN(0);
     Window window = top_level((Window)handle);
     int slot = window && index == -20 ? find_style(window) : -1;
     END(slot < 0 ? 0 : (int)styles[slot].style);
 }
 
-int GetWindowLong(void *handle, int index) { return GetWindowLongW(handle, index); }
-intptr_t GetWindowLongPtrW(void *handle, int index) { return GetWindowLongW(handle, index); }
-intptr_t GetWindowLongPtr(void *handle, int index) { return GetWindowLongW(handle, index); }
+intptr_t GetWindowLongPtr(void *handle, int index) { return GetWindowLong(handle, index); }
 
-int SetWindowLongW(void *handle, int index, int value) {
+int SetWindowLong(void *handle, int index, int value) {
     BEGIN(0);
     Window window = top_level((Window)handle);
     int slot = window && index == -20 ? find_style(window) : -1, previous = 0;
@@ -261,8 +255,6 @@ int SetWindowLongW(void *handle, int index, int value) {
     if (slot < 0) errno = 1400;
     END(previous);
 }
-
-int SetWindowLong(void *handle, int index, int value) { return SetWindowLongW(handle, index, value); }
 
 int GetWindowDisplayAffinity(void *handle, uint32_t *affinity) { (void)handle; *affinity = 0; return 1; }
 
