@@ -67,6 +67,17 @@ public class ProjectionTests
     }
 
     [Fact]
+    public void TheLiveGameIsPublishedWithItsTokenUnlessTheRosterConflicts()
+    {
+        Assert.Equal("abc", OverlayForm.ProjectionReportToken(new Dictionary<string, object> { { "livegame_token", "abc" }, { "livegame_publication", "published" } }));
+        Assert.Null(OverlayForm.ProjectionReportToken(new Dictionary<string, object> { { "livegame_token", "abc" }, { "livegame_publication", "roster-conflict" } }));
+        Assert.Throws<System.IO.InvalidDataException>(() => OverlayForm.ProjectionReportToken(new Dictionary<string, object>()));
+        var heartbeat = new OverlayServiceRetry();
+        heartbeat.Begin(DateTime.UtcNow);
+        Assert.Equal(5000, heartbeat.RequestTimeoutMilliseconds(DateTime.UtcNow, true));
+    }
+
+    [Fact]
     public void TheLocalPlayerIsMatchedByRiotIdThenByAUniqueName()
     {
         var inference = new LiveTeamInference();
@@ -95,8 +106,17 @@ public class ProjectionTests
         OverlaySnapshot snapshot = inference.Snapshot(imageTeams);
         Dictionary<string, List<ArenaPlayer>> named = OverlayForm.ResolveNamedTeams(snapshot, imageTeams);
         Assert.Equal(new[] { 9, 10, 11 }, named["RAPTOR"].Select(player => player.Index).OrderBy(index => index));
+        // Two players of one champion on two trios: those two teams are only partly known, with a placeholder each.
+        ((Dictionary<string, object>)roster[3])["rawChampionName"] = "game_character_displayname_Ahri";
+        inference.Reset(roster);
+        imageTeams["MINION"] = new[] { "Ahri", champions[4], champions[5] };
+        OverlaySnapshot partial = inference.Snapshot(imageTeams);
+        Assert.Equal(4, partial.Cards.Count(card => card.Confirmed));
+        Assert.Equal(new[] { "TEAM KRUG", "TEAM MINION" }, partial.PartialCards.Select(card => card.Title).OrderBy(title => title));
+        Assert.All(partial.PartialCards, card => Assert.Single(card.Players, player => player.IdentityPending && player.Champion == "Ahri"));
+        Assert.Null(OverlayForm.ResolveNamedTeams(partial, imageTeams));
         // A kill between two players of one loading-screen trio contradicts it: no team is named.
-        inference.Observe(roster, new object[] { new Dictionary<string, object> { { "EventID", 1 }, { "EventName", "ChampionKill" }, { "KillerName", "Player0" }, { "VictimName", "Player1" } } }, 30);
+        inference.Observe(roster, new object[] { new Dictionary<string, object> { { "EventID", 1 }, { "EventName", "ChampionKill" }, { "KillerName", "Player1" }, { "VictimName", "Player2" } } }, 30);
         Assert.Null(OverlayForm.ResolveNamedTeams(inference.Snapshot(imageTeams), imageTeams));
     }
 }
