@@ -47,10 +47,7 @@ def game_time():
 
 
 def current_round(time_now):
-    for number, round_ in enumerate(MATCH["rounds"]):
-        if round_["start"] <= time_now < round_["end"]:
-            return number, round_
-    return None, None
+    return next((round_ for round_ in MATCH["rounds"] if round_["start"] <= time_now < round_["end"]), None)
 
 
 def eliminated(time_now):
@@ -58,7 +55,7 @@ def eliminated(time_now):
 
 
 def roster(time_now):
-    number, round_ = current_round(time_now)
+    round_ = current_round(time_now)
     out = eliminated(time_now)
     rows = []
     for index, player in enumerate(MATCH["players"]):
@@ -201,7 +198,8 @@ def scene():
 
 
 def mark(team):
-    hue, light, saturation = colorsys.rgb_to_hls(*(value / 255.0 for value in COLOURS[team]))
+    # The team's hue, drawn as saturated as the game's marks are on screen.
+    hue = colorsys.rgb_to_hls(*(value / 255.0 for value in COLOURS[team]))[0]
     return tuple(int(255 * value) for value in colorsys.hls_to_rgb(hue, 0.4, 0.6))
 
 
