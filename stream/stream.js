@@ -29,16 +29,21 @@ function badges(keys) {
   return row;
 }
 
+// The division crest and the regional rank of a player, then the given text.
+function rankLine(className, player, after) {
+  var line = element('div', className);
+  line.appendChild(image('/assets/rank-' + (player.division || 'unranked').toLowerCase() + '.png', 'crest'));
+  line.appendChild(element('span', null, (player.playerRank ? '#' + player.playerRank + ' ' : 'Unranked ') + String(player.region || '').toUpperCase() + after));
+  return line;
+}
+
 function ordinal(place) { return place + (place === 1 ? 'st' : place === 2 ? 'nd' : place === 3 ? 'rd' : 'th'); }
 
 function signed(value) { return value > 0 ? '+' + value : String(value); }
 
 function drawPlayer(node, player, session) {
   node.appendChild(element('div', 'name', player.riotId));
-  var rating = element('div', 'rating');
-  rating.appendChild(image('/assets/rank-' + (player.division || 'unranked').toLowerCase() + '.png', 'crest'));
-  rating.appendChild(element('span', null, (player.playerRank ? '#' + player.playerRank + ' ' : 'Unranked ') + String(player.region || '').toUpperCase() + ' · ' + player.rating));
-  node.appendChild(rating);
+  node.appendChild(rankLine('rating', player, ' · ' + player.rating));
   node.appendChild(badges(player.badges));
   node.appendChild(element('div', 'detail', 'Session: ' + session.rowCount + (session.rowCount === 1 ? ' game' : ' games')));
   var recent = element('div', 'recent');
@@ -67,10 +72,7 @@ function drawRoundPlayer(node, player) {
   champion.appendChild(badges(player.anonymous ? [] : player.badges));
   node.appendChild(champion);
   if (player.anonymous) { node.appendChild(element('div', 'rank', player.identityPending ? 'Waiting for team evidence' : 'Streamer Mode')); return; }
-  var rank = element('div', 'rank');
-  rank.appendChild(image('/assets/rank-' + (player.division || 'unranked').toLowerCase() + '.png', 'crest'));
-  rank.appendChild(element('span', null, (player.playerRank ? '#' + player.playerRank + ' ' : 'Unranked ') + String(player.region || '').toUpperCase()));
-  node.appendChild(rank);
+  node.appendChild(rankLine('rank', player, ''));
   node.appendChild(element('div', 'detail', player.globalRating ? 'Global Rating ' + player.globalRating : 'VelneRel Rating ' + player.rating));
 }
 
