@@ -90,6 +90,13 @@ public class ProjectionTests
         Assert.Null(OverlayForm.MatchLocalPlayer(players, " "));
     }
 
+    // Three round splits, each held for over a second of game time: KRUG and MINION stay on ORDER together.
+    static void ObserveRoundSplits(ArenaInference inference)
+    {
+        string[] splits = { "OOOCCC", "OOCCOC", "OOCCCO" };
+        for (int round = 0; round < 3; round++) foreach (double gameTime in new[] { 10.0, 11.5 }) inference.Observe(ReplayTests.Roster(splits[round]), new object[0], round * 40 + gameTime);
+    }
+
     [Fact]
     public void LoadingScreenTeamsNameTheTriosOfTheLiveRoster()
     {
@@ -99,24 +106,28 @@ public class ProjectionTests
         var champions = roster.Cast<Dictionary<string, object>>().Select(player => (string)player["championName"]).ToArray();
         string[] names = { "KRUG", "MINION", "PORO", "RAPTOR", "SCUTTLE", "SENTINEL" };
         var imageTeams = names.Select((name, team) => new { name, team }).ToDictionary(item => item.name, item => champions.Skip(item.team * 3).Take(3).Reverse().ToArray());
-        // The candidate search gives up after 50 ms: a first run warms up the code before the timed one.
+        // The candidate search gives up after 50 ms: as in a game, round splits come first and keep it small,
+        // and a first run warms up the code before the timed ones.
         var warm = new ArenaInference();
         warm.Reset(roster);
+        ObserveRoundSplits(warm);
         warm.Snapshot(imageTeams);
+        ObserveRoundSplits(inference);
         OverlaySnapshot snapshot = inference.Snapshot(imageTeams);
         Dictionary<string, List<ArenaPlayer>> named = OverlayForm.ResolveNamedTeams(snapshot, imageTeams);
         Assert.Equal(new[] { 9, 10, 11 }, named["RAPTOR"].Select(player => player.Index).OrderBy(index => index));
+        // A kill between two players of one loading-screen trio contradicts it: no team is named.
+        inference.Observe(roster, new object[] { new Dictionary<string, object> { { "EventID", 1 }, { "EventName", "ChampionKill" }, { "KillerName", "Player1" }, { "VictimName", "Player2" } } }, 30);
+        Assert.Null(OverlayForm.ResolveNamedTeams(inference.Snapshot(imageTeams), imageTeams));
         // Two players of one champion on two trios: those two teams are only partly known, with a placeholder each.
         ((Dictionary<string, object>)roster[3])["rawChampionName"] = "game_character_displayname_Ahri";
         inference.Reset(roster);
         imageTeams["MINION"] = new[] { "Ahri", champions[4], champions[5] };
+        ObserveRoundSplits(inference);
         OverlaySnapshot partial = inference.Snapshot(imageTeams);
         Assert.Equal(4, partial.Cards.Count(card => card.Confirmed));
         Assert.Equal(new[] { "TEAM KRUG", "TEAM MINION" }, partial.PartialCards.Select(card => card.Title).OrderBy(title => title));
         Assert.All(partial.PartialCards, card => Assert.Single(card.Players, player => player.IdentityPending && player.Champion == "Ahri"));
         Assert.Null(OverlayForm.ResolveNamedTeams(partial, imageTeams));
-        // A kill between two players of one loading-screen trio contradicts it: no team is named.
-        inference.Observe(roster, new object[] { new Dictionary<string, object> { { "EventID", 1 }, { "EventName", "ChampionKill" }, { "KillerName", "Player1" }, { "VictimName", "Player2" } } }, 30);
-        Assert.Null(OverlayForm.ResolveNamedTeams(inference.Snapshot(imageTeams), imageTeams));
     }
 }
