@@ -44,7 +44,7 @@ internal static class LoadingImageCache {
     } catch (UnauthorizedAccessException e) {
       Program.GameLog("capture-state", new Pair<string, string>("cache-unavailable", e.GetType().Name));
       return null;
-    } catch (ArgumentException e) {
+    } catch (Exception e) when (e is ArgumentException || e is InvalidDataException || e is FormatException) {
       Program.GameLog("capture-state", new Pair<string, string>("cache-invalid", e.GetType().Name));
       return null;
     }

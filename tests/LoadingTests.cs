@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
 using Xunit;
 
 public class LoadingTests
@@ -40,6 +43,21 @@ public class LoadingTests
         using (Bitmap small = LoadingScreen(600, 338, true)) Assert.False(LoadingReadiness.IsReady(small, evidence));
         Assert.Equal("undersized", evidence["imageState"]);
         using (var blank = new Bitmap(1280, 720)) Assert.False(OverlayForm.IsUsefulCapture(blank));
+        // The cached frame is restored only while it is a whole loading screen; a corrupt cache reads as none.
+        LoadingImageCache.CachePath = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"), "loading-image-cache.bin");
+        foreach (bool framed in new[] { false, true })
+        {
+            var png = new MemoryStream();
+            using (Bitmap screen = LoadingScreen(1280, 720, framed)) screen.Save(png, ImageFormat.Png);
+            LoadingImageCache.Write("euw", "1", png.ToArray());
+            Assert.Equal(framed ? png.ToArray() : null, LoadingImageCache.Read("euw", "1"));
+        }
+        byte[] cache = File.ReadAllBytes(LoadingImageCache.CachePath);
+        File.WriteAllBytes(LoadingImageCache.CachePath, cache.Take(cache.Length - 1).ToArray());
+        Assert.Null(LoadingImageCache.Read("euw", "1"));
+        cache[4] = 0xff; cache[5] = 0xff; cache[6] = 0xff; cache[7] = 0xff; cache[8] = 0xff;
+        File.WriteAllBytes(LoadingImageCache.CachePath, cache);
+        Assert.Null(LoadingImageCache.Read("euw", "1"));
     }
 
     [Fact]
