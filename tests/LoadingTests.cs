@@ -44,7 +44,7 @@ public class LoadingTests
         Assert.Equal("undersized", evidence["imageState"]);
         using (var blank = new Bitmap(1280, 720)) Assert.False(OverlayForm.IsUsefulCapture(blank));
         // The cached frame is restored only while it is a whole loading screen; a corrupt cache reads as none.
-        LoadingImageCache.CachePath = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"), "loading-image-cache.bin");
+        LoadingImageCache.CachePath = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName(), "loading-image-cache.bin");
         foreach (bool framed in new[] { false, true })
         {
             var png = new MemoryStream();
