@@ -3,11 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net.Security;
-using System.Runtime.InteropServices;
 using System.Text;
-using System.Windows.Forms;
-using System.Web.Script.Serialization;
 
 internal sealed class ArenaInference
 {

@@ -4,9 +4,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Web.Script.Serialization;
-using System.Windows.Forms;
-
-using System.Drawing.Drawing2D;
 
 internal sealed class LiveTeamInference {
     readonly List<ArenaPlayer> players = new List<ArenaPlayer>();

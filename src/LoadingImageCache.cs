@@ -1,17 +1,10 @@
 using System;
-using System.Net.NetworkInformation;
-using System.Net.Sockets;
 using System.Diagnostics;
 using System.Drawing;
-using System.Drawing.Imaging;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Text;
-using System.Text.RegularExpressions;
-using System.Windows.Forms;
-using System.Web.Script.Serialization;
 using System.Collections.Generic;
-using System.Security.Authentication;
 
 internal static class LoadingImageCache {
   internal static string CachePath = Path.Combine(

@@ -1,30 +1,13 @@
 using System;
 using System.Collections.Generic;
-using System.Drawing.Drawing2D;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
-using System.Runtime.InteropServices;
-using System.Runtime.InteropServices.WindowsRuntime;
-using System.Media;
 using System.Threading;
-using System.Runtime.CompilerServices;
-using System.Diagnostics.CodeAnalysis;
-using System.Diagnostics.Contracts;
-using System.Diagnostics.Eventing;
-using System.Diagnostics.Tracing;
-using System.Dynamic;
-using System.Security.Cryptography;
 using System.Text;
-using Microsoft.Win32;
 using System.Web.Script.Serialization;
-using Windows.Foundation;
-using Windows.Graphics.Capture;
-using Windows.Graphics.DirectX;
-using Windows.Graphics.DirectX.Direct3D11;
-using System.Windows.Forms;
 [assembly: AssemblyVersion("0.0.0.0")]
 
 internal sealed class StreamOverlayServer : IDisposable

@@ -101,10 +101,6 @@ namespace Windows.Graphics.Imaging {
     }
 }
 
-namespace Windows.Media.Ocr {
-    public sealed class OcrEngine { OcrEngine() { } }
-}
-
 namespace Windows.Security.Authorization.AppCapabilityAccess {
     public enum AppCapabilityAccessStatus { DeniedBySystem = 0, NotDeclaredByApp = 1, DeniedByUser = 2, UserPromptRequired = 3, Allowed = 4 }
 }
