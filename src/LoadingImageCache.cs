@@ -47,7 +47,7 @@ internal static class LoadingImageCache {
     if (image.Length > 20971520) throw new InvalidDataException("Capture cache size exceeded");
     Directory.CreateDirectory(Path.GetDirectoryName(CachePath));
     using (var writer = new BinaryWriter(File.Create(CachePath + ".tmp"))) {
-      writer.Write((int)2);
+      writer.Write(2);
       writer.Write(region + ":" + gameId);
       writer.Write(image.Length);
       writer.Write(image);

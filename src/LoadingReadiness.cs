@@ -90,8 +90,7 @@ static class LoadingReadiness {
         var panelsReady = 0;
         var portraitRanges = new List<int>();
         var tops = new double[] { 0.19, 0.425, 0.660 };
-        for (var side = 0; side < 2; side++) foreach (var topRatio in tops) {
-            var top = (double)topRatio;
+        for (var side = 0; side < 2; side++) foreach (var top in tops) {
             var occupied = 0;
             for (var frame = 0; frame < 3; frame++) {
                 var panelMinimum = 765;

@@ -13,7 +13,7 @@ internal static class OverlayFailureDelivery {
     private static readonly object deliveryGate = new object();
     internal static void Send(Dictionary<string, object> report, string directory, string endpoint) {
         lock (deliveryGate) {
-        var destination = (string)null;
+        string destination = null;
         try {
             var serializer = new JavaScriptSerializer { MaxJsonLength = 1024 * 1024 };
             Directory.CreateDirectory(directory);

@@ -59,7 +59,7 @@ internal sealed class StreamOverlayServer : IDisposable
         Snapshot next = value == null ? null : new Snapshot(value);
         snapshot = next; StreamSession current = currentSession;
         if (value != null && current != null)
-            current.Observe((Dictionary<string, object>)new JavaScriptSerializer().Deserialize<Dictionary<string,object>>(Encoding.UTF8.GetString(next.Json)));
+            current.Observe(new JavaScriptSerializer().Deserialize<Dictionary<string,object>>(Encoding.UTF8.GetString(next.Json)));
     }
 
     private sealed class Snapshot
@@ -200,7 +200,7 @@ internal sealed class StreamOverlayServer : IDisposable
                             if (path == "/layout/save") configuration.Save(text);
                             else
                             {
-                                Dictionary<string, object> data = (Dictionary<string, object>)new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(text);
+                                Dictionary<string, object> data = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(text);
                                 Guid clientId;
                                 if (data == null || !data.ContainsKey("clientId") || !Guid.TryParse(Convert.ToString(data["clientId"]), out clientId) ||
                                     !data.ContainsKey("streaming") || !(data["streaming"] is bool) ||
@@ -240,7 +240,7 @@ internal sealed class StreamOverlayServer : IDisposable
                 {
                     if (request[1].EndsWith("?rounds=1", StringComparison.Ordinal)) Interlocked.Exchange(ref roundsRequestedAt, DateTime.UtcNow.Ticks);
                     Snapshot current = snapshot;
-                    Dictionary<string,object> payload = (Dictionary<string, object>)new JavaScriptSerializer().Deserialize<Dictionary<string,object>>(Encoding.UTF8.GetString(current != null && current.Expires > DateTime.UtcNow ? current.Json : inactive));
+                    Dictionary<string,object> payload = new JavaScriptSerializer().Deserialize<Dictionary<string,object>>(Encoding.UTF8.GetString(current != null && current.Expires > DateTime.UtcNow ? current.Json : inactive));
                     Interaction interaction = visibility;
                     payload["tab"] = interaction != null && DateTime.UtcNow.Ticks - interaction.At < TimeSpan.FromSeconds(1).Ticks && interaction.Tab;
                     payload["roundPlayers"] = Convert.ToBoolean(payload["tab"]) && Convert.ToBoolean(payload["active"]) ? interaction.Players : new object[0];

@@ -177,13 +177,10 @@ class StreamSession
             Dictionary<string, object>[] rows = startedAt == null ? new Dictionary<string, object>[0] : account.Where(row => !excluded.Contains(Key(row) + "|" + row["matchId"]) && (tracking || eligible.Contains(Key(row) + "|" + Convert.ToString(row["matchId"]).Split('_')[1]))).ToArray();
             Dictionary<string, object>[] pending = account.Where(row => !acknowledged.Contains(Key(row) + "|" + row["matchId"])).ToArray();
             Dictionary<string, object> player = profile == null ? null : new Dictionary<string, object>(profile);
-            string time = startedAt;
-            bool sessionTracking = broadcasting && tracking;
-            int rowCount = rows.Length;
             var recent = rows.Reverse().Take(20).Select(row => new { placing = row["placing"], change = row["change"] }).ToArray();
             var delta = receiptReady ? (int?)pending.Sum(row => (int)row["change"]) : null;
-            var gameCount = receiptReady ? (int?)pending.Length : (int?)null;
-            return new { player, startedAt = time, broadcasting = sessionTracking, rowCount, recent, delta, gameCount, status = pendingStatus };
+            var gameCount = receiptReady ? (int?)pending.Length : null;
+            return new { player, startedAt, broadcasting = broadcasting && tracking, rowCount = rows.Length, recent, delta, gameCount, status = pendingStatus };
         }
     }
 }
