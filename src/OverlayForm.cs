@@ -984,9 +984,9 @@ internal sealed partial class OverlayForm : Form {
         bool leagueForeground=classBuffer.ToString()=="RiotWindowClass" && titleBuffer.ToString().IndexOf("League of Legends",StringComparison.OrdinalIgnoreCase)>=0;
         bool hasGame,ready,showProjection,showCards,halfAlpha,waiting; lock(gate) { hasGame=gameAvailable;ready=overlayReady;showProjection=showProjectedResults;showCards=showRoundPlayerCards;halfAlpha=halfTransparent;
             waiting=DateTime.UtcNow<projectionWaitingUntilUtc; }
-        bool down=(GetAsyncKeyState(0x09)&0x8000)!=0;
+        bool down=(GetAsyncKeyState(VkTab)&0x8000)!=0;
         bool requested=down && leagueForeground && (demoMode||arenaSessionAllowed);
-        bool keyDown=(GetAsyncKeyState(0x11)&0x8000)!=0;
+        bool keyDown=(GetAsyncKeyState(VkControl)&0x8000)!=0;
         bool selecting=(GetAsyncKeyState(0x01)&0x8000)!=0;
         if(DateTime.UtcNow>=nextLayoutCheckUtc) { nextLayoutCheckUtc=DateTime.UtcNow.AddMilliseconds(250); if(layout.ObserveReset()) { FinishDrag(false); if(!displayedBounds.IsEmpty) ApplyDemoSnapshot(displayedBounds.Size); } }
         if(draggingBox!=null && (!requested||!keyDown||!selecting||!draggingBox.Visible)) FinishDrag(true);
