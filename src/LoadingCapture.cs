@@ -172,14 +172,14 @@ sealed class LoadingCapture : IDisposable {
             int cloaked;
             if (DwmGetWindowAttribute(other, 14, out cloaked, 4) == 0 && cloaked != 0)
                 return true;
-            Rect other_bounds;
-            if (GetFrameBounds(other, 9, out other_bounds, Marshal.SizeOf(typeof(Rect))) != 0 &&
-                !GetWindowRect(other, out other_bounds)) {
+            Rect otherBounds;
+            if (GetFrameBounds(other, 9, out otherBounds, Marshal.SizeOf(typeof(Rect))) != 0 &&
+                !GetWindowRect(other, out otherBounds)) {
                 covered = true;
                 return false;
             }
-            if (other_bounds.Left >= area.Right || other_bounds.Right <= area.Left ||
-                other_bounds.Top >= area.Bottom || other_bounds.Bottom <= area.Top)
+            if (otherBounds.Left >= area.Right || otherBounds.Right <= area.Left ||
+                otherBounds.Top >= area.Bottom || otherBounds.Bottom <= area.Top)
                 return true;
             IntPtr region = CreateRectRgn(0, 0, 0, 0);
             try {
@@ -209,13 +209,13 @@ sealed class LoadingCapture : IDisposable {
                 ((style & 0x00080020) == 0x00080020 &&
                  classBuilder.ToString() == "CEF-OSC-WIDGET" &&
                  String.Equals(imageName, "NVIDIA Overlay.exe", StringComparison.OrdinalIgnoreCase));
-            bool taskbar = BottomTaskbar(area, other_bounds, classBuilder.ToString(), imageName);
-            if (taskbar && masks != null) masks.Add(other_bounds);
+            bool taskbar = BottomTaskbar(area, otherBounds, classBuilder.ToString(), imageName);
+            if (taskbar && masks != null) masks.Add(otherBounds);
             if (intersections.Count < 4)
                 intersections.Add(new { process = processDetails, windowClass = classBuilder.ToString(),
                     extendedStyle = style,
-                    bounds = new { left = other_bounds.Left, top = other_bounds.Top,
-                        right = other_bounds.Right, bottom = other_bounds.Bottom },
+                    bounds = new { left = otherBounds.Left, top = otherBounds.Top,
+                        right = otherBounds.Right, bottom = otherBounds.Bottom },
                     layeredKnown = otherAlphaKnown,
                     layeredAlpha = otherAlphaKnown ? (int?)otherAlpha : null,
                     layeredFlags = otherAlphaFlags,
@@ -468,9 +468,9 @@ sealed class LoadingCapture : IDisposable {
             bool focused = GetForegroundWindow() == window;
             recovery["result"] = focused ? "focused" : "focus-denied";
             recovery["foregroundAfter"] = GetForegroundWindow().ToInt64();
-            uint ignoredProcess;
-            GetWindowThreadProcessId(GetForegroundWindow(), out ignoredProcess);
-            recovery["foregroundProcessAfter"] = CaptureProcessBinding.Describe(ignoredProcess);
+            uint foregroundProcess;
+            GetWindowThreadProcessId(GetForegroundWindow(), out foregroundProcess);
+            recovery["foregroundProcessAfter"] = CaptureProcessBinding.Describe(foregroundProcess);
             Program.GameLog("capture-state", new { @event = "focus-attempt", details = recovery });
             if (!focused)
                 return null;

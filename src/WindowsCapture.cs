@@ -173,9 +173,9 @@ internal static class WindowsCapture {
       try {
         var image = CaptureFrame(target, evidence, stillLoading);
         object imageState;
-        var confirmed = evidence.TryGetValue("imageState", out imageState) &&
+        var loadingEnded = evidence.TryGetValue("imageState", out imageState) &&
           Convert.ToString(imageState) == "loading-no-longer-confirmed";
-        if (!confirmed && recovery.Observe(sessionClock.ElapsedMilliseconds, image != null)) {
+        if (!loadingEnded && recovery.Observe(sessionClock.ElapsedMilliseconds, image != null)) {
           Dispose();
           evidence["windowSessionRestarted"] = true;
         }
