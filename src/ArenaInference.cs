@@ -9,7 +9,7 @@ internal sealed class ArenaInference
 {
     internal ArenaPlayer[] Players { get { return players.ToArray(); } }
     private readonly List<ArenaPlayer> players = new List<ArenaPlayer>();
-    private readonly Dictionary<string, ArenaPlayer> byGameName = new Dictionary<string, ArenaPlayer>(StringComparer.Ordinal);
+    private readonly Dictionary<string, ArenaPlayer> byAlias = new Dictionary<string, ArenaPlayer>(StringComparer.Ordinal);
     private readonly HashSet<int> processedKills = new HashSet<int>();
     private readonly List<Tuple<int, int, int[]>> kills = new List<Tuple<int, int, int[]>>();
     private string lastSides, pendingSides;
@@ -53,7 +53,7 @@ internal sealed class ArenaInference
 
     internal void Reset(object[] roster)
     {
-        players.Clear(); visiblePlayerTeams.Clear(); previousVisiblePlayers = null; previousVisibleTeams = null; byGameName.Clear(); processedKills.Clear(); kills.Clear();
+        players.Clear(); visiblePlayerTeams.Clear(); previousVisiblePlayers = null; previousVisibleTeams = null; byAlias.Clear(); processedKills.Clear(); kills.Clear();
         assignments = 0; linkedKills = 0; TeamsResolved = false; lastSides = null; pendingSides = null; lastImageTeams = null; cached = null; changed = true;
         for (int i = 0; i < roster.Length; i++)
         {
@@ -91,7 +91,7 @@ internal sealed class ArenaInference
     private void AddEventAlias(string alias, ArenaPlayer player)
     {
         if (string.IsNullOrWhiteSpace(alias)) return;
-        ArenaPlayer existing; byGameName[alias] = byGameName.TryGetValue(alias, out existing) && existing != player ? null : player;
+        ArenaPlayer existing; byAlias[alias] = byAlias.TryGetValue(alias, out existing) && existing != player ? null : player;
     }
 
     internal bool MatchesRoster(object[] roster)
@@ -140,7 +140,7 @@ internal sealed class ArenaInference
             if (!processedKills.Add(eventID)) continue;
             string killerName = OptionalString(e, "KillerName");
             ArenaPlayer killer;
-            if (byGameName.TryGetValue(killerName, out killer) && killer != null)
+            if (byAlias.TryGetValue(killerName, out killer) && killer != null)
             {
                 var assistList = new List<int>();
                 object[] assistObjects = e.ContainsKey("Assisters") ?
@@ -149,7 +149,7 @@ internal sealed class ArenaInference
                 {
                     string assisterName = Convert.ToString(assistObject);
                     ArenaPlayer assister;
-                    if (!byGameName.TryGetValue(assisterName, out assister) || assister == null)
+                    if (!byAlias.TryGetValue(assisterName, out assister) || assister == null)
                     {
                         Program.GameLog("assist-unmapped", new { EventID = eventID, Name = assisterName });
                         continue;
@@ -157,7 +157,7 @@ internal sealed class ArenaInference
                     if (assister.Index != killer.Index) assistList.Add(assister.Index);
                 }
                 ArenaPlayer victim;
-                int victimIndex = byGameName.TryGetValue(OptionalString(e, "VictimName"), out victim) ? (victim == null ? -1 : victim.Index) : -1;
+                int victimIndex = byAlias.TryGetValue(OptionalString(e, "VictimName"), out victim) ? (victim == null ? -1 : victim.Index) : -1;
                 kills.Add(Tuple.Create(killer.Index, victimIndex, assistList.Distinct().ToArray()));
                 linkedKills++;
                 changed = true;
@@ -171,7 +171,7 @@ internal sealed class ArenaInference
         changed = false;
         lastImageTeams = imageTeams;
         List<OverlayCard> confirmed = new List<OverlayCard>();
-        List<OverlayCard> completed = new List<OverlayCard>();
+        List<OverlayCard> partialCards = new List<OverlayCard>();
         string detail = "waiting for loading-screen teams";
         if (imageTeams != null && players.Count == 18)
         {
@@ -183,17 +183,17 @@ internal sealed class ArenaInference
             for (int first = 0; first < 16; first++) for (int second = first + 1; second < 17; second++) for (int third = second + 1; third < 18; third++)
             {
                 if (players[first].SideHistory != players[second].SideHistory || players[first].SideHistory != players[third].SideHistory) continue;
-                int pair = (1 << first) | (1 << second) | (1 << third);
+                int trio = (1 << first) | (1 << second) | (1 << third);
                 // A trio never holds both the killer and the victim of a kill.
-                if (kills.Any(kill => kill.Item2 >= 0 && kill.Item2 != kill.Item1 && (pair & (1 << kill.Item1)) != 0 && (pair & (1 << kill.Item2)) != 0)) continue;
+                if (kills.Any(kill => kill.Item2 >= 0 && kill.Item2 != kill.Item1 && (trio & (1 << kill.Item1)) != 0 && (trio & (1 << kill.Item2)) != 0)) continue;
                 string signature = OverlayForm.ChampionSignature(new[] { players[first].Champion, players[second].Champion, players[third].Champion });
                 for (int team = 0; team < 6; team++)
                 {
                     // The trio must match the card's champions and agree with
                     // every visible player hint.
                     if (signature == OverlayForm.ChampionSignature(imageTeams[names[team]]) &&
-                        !visiblePlayerTeams.Any(anchor => anchor.Value.Length > 0 && ((pair & (1 << anchor.Key)) != 0) != (anchor.Value == names[team])))
-                        candidates[team].Add(pair);
+                        !visiblePlayerTeams.Any(anchor => anchor.Value.Length > 0 && ((trio & (1 << anchor.Key)) != 0) != (anchor.Value == names[team])))
+                        candidates[team].Add(trio);
                 }
             }
             int[] order = Enumerable.Range(0, 6).OrderBy(team => candidates[team].Count).ToArray();
@@ -249,7 +249,7 @@ internal sealed class ArenaInference
                         if (p != null) { ordered.Add(p); unknown.Remove(p); }
                         else ordered.Add(new ArenaPlayer { Index = -1, Champion = champion, RiotId = "Identifying player", Anonymous = true, IdentityPending = true });
                     }
-                    completed.Add(new OverlayCard { Confirmed = false, Title = "TEAM " + names[team], Detail = detail, Players = ordered });
+                    partialCards.Add(new OverlayCard { Confirmed = false, Title = "TEAM " + names[team], Detail = detail, Players = ordered });
                 }
                 else
                     confirmed.Add(new OverlayCard { Confirmed = true, Title = "TEAM " + names[team], Detail = detail, Players = players.Where(p => (mask & (1 << p.Index)) != 0).ToList() });
@@ -284,7 +284,7 @@ internal sealed class ArenaInference
                 assignments,
                 linkedKills),
             Cards = confirmed,
-            PartialCards = completed
+            PartialCards = partialCards
         };
         return cached;
     }

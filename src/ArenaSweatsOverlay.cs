@@ -166,10 +166,10 @@ sealed class ArenaEliminations
         previousChaos = chaos;
         previousTimers = timers;
         previousTime = gameTime;
-        var index2 = Batches.FindIndex(batch =>
+        var revivedBatch = Batches.FindIndex(batch =>
             batch.Any(team => teams[team].Any(index => !dead[index])));
-        var replay = index2 >= 0;
-        if (replay) Batches.RemoveRange(index2, Batches.Count - index2);
+        var replay = revivedBatch >= 0;
+        if (replay) Batches.RemoveRange(revivedBatch, Batches.Count - revivedBatch);
         var eliminated = Batches.SelectMany(batch => batch).ToArray();
         var candidates = Enumerable.Range(0, 6).Where(team =>
             !eliminated.Contains(team) && teams[team].All(index => dead[index])).ToArray();
