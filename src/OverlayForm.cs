@@ -658,11 +658,11 @@ internal sealed partial class OverlayForm : Form {
         if(localIdentityGame!=arenaGameId) { localIdentityGame=arenaGameId; nextLocalIdentityUtc=DateTime.MinValue; }
         if(DateTime.UtcNow<nextLocalIdentityUtc) return null;
         string requestGame=arenaGameId;
-        string itemJson=GetLocalJson("activeplayername");
-        string item=itemJson==null ? null : json.DeserializeObject(itemJson) as string;
-        ArenaPlayer matchedItem=MatchLocalPlayer(players,item);
-        bool usedActivePlayer=matchedItem==null;
-        if(matchedItem==null) {
+        string activePlayerNameJson=GetLocalJson("activeplayername");
+        string activePlayerName=activePlayerNameJson==null ? null : json.DeserializeObject(activePlayerNameJson) as string;
+        ArenaPlayer localPlayer=MatchLocalPlayer(players,activePlayerName);
+        bool usedActivePlayer=localPlayer==null;
+        if(localPlayer==null) {
             string activePlayerJson=GetLocalJson("activeplayer");
             var activePlayer=activePlayerJson==null ? null : json.DeserializeObject(activePlayerJson) as Dictionary<string,object>;
             if(activePlayer!=null) {
@@ -671,15 +671,15 @@ internal sealed partial class OverlayForm : Form {
                 string tag=ArenaInference.OptionalString(activePlayer,"riotIdTagLine");
                 if(String.IsNullOrWhiteSpace(riotId)&&!String.IsNullOrWhiteSpace(game)&&!String.IsNullOrWhiteSpace(tag))
                     riotId=game+"#"+tag;
-                matchedItem=MatchLocalPlayer(players,!String.IsNullOrWhiteSpace(riotId) ? riotId :
+                localPlayer=MatchLocalPlayer(players,!String.IsNullOrWhiteSpace(riotId) ? riotId :
                     ArenaInference.OptionalString(activePlayer,"summonerName"));
             }
         }
         if(requestGame!=arenaGameId||!arenaSessionAllowed) return null;
-        nextLocalIdentityUtc=matchedItem==null ? DateTime.UtcNow.AddSeconds(5) : DateTime.MinValue;
-        Program.GameLog("local-player-identity",new{result=matchedItem==null ? "waiting-for-unique-identity" : "resolved",
-            itemAvailable=!String.IsNullOrWhiteSpace(item),usedActivePlayer,playerIndex=matchedItem==null?-1:matchedItem.Index,retrySeconds=matchedItem==null?5:0});
-        return matchedItem;
+        nextLocalIdentityUtc=localPlayer==null ? DateTime.UtcNow.AddSeconds(5) : DateTime.MinValue;
+        Program.GameLog("local-player-identity",new{result=localPlayer==null ? "waiting-for-unique-identity" : "resolved",
+            itemAvailable=!String.IsNullOrWhiteSpace(activePlayerName),usedActivePlayer,playerIndex=localPlayer==null?-1:localPlayer.Index,retrySeconds=localPlayer==null?5:0});
+        return localPlayer;
     }
 
     private void RequestProjection(Dictionary<string,List<ArenaPlayer>> teams,bool unnamed=false) {
@@ -741,11 +741,11 @@ internal sealed partial class OverlayForm : Form {
         possiblePlacements=possibleChanges.Select(values=>values.Count>0).ToArray();
         projectedChanges=possibleChanges.Select(values=>values.Count==0 ? 0
             : (int)Math.Round(values.Average(),MidpointRounding.ToEven)).ToArray();
-        string temp=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"VelneRel Desktop","rating-projection.json");
-        File.WriteAllText(temp+".tmp",json.Serialize(new{gameId=arenaGameId,region=region,localRiotId=projectionRiotId,
+        string path=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"VelneRel Desktop","rating-projection.json");
+        File.WriteAllText(path+".tmp",json.Serialize(new{gameId=arenaGameId,region=region,localRiotId=projectionRiotId,
             projectedChanges=projectedChanges,possiblePlacements=possiblePlacements,gameTime=Program.GameTime,
             updatedAtUtc=DateTime.UtcNow.ToString("o")}));
-        if(File.Exists(temp)) File.Replace(temp+".tmp",temp,null); else File.Move(temp+".tmp",temp);
+        if(File.Exists(path)) File.Replace(path+".tmp",path,null); else File.Move(path+".tmp",path);
         Image projectionImage=RenderProjection(projectedChanges);
         BeginInvoke(new MethodInvoker(delegate(){ Image old=projectionBox.Image; projectionBox.Image=projectionImage; old.Dispose(); }));
         Program.GameLog("placement-projection",new{eliminationBatches=eliminations.Batches.Select(batch=>batch.Select(team=>projectionTeamNames[team]).ToArray()).ToArray(),
@@ -986,11 +986,11 @@ internal sealed partial class OverlayForm : Form {
             waiting=DateTime.UtcNow<projectionWaitingUntilUtc; }
         bool down=(GetAsyncKeyState(VkTab)&0x8000)!=0;
         bool requested=down && leagueForeground && (demoMode||arenaSessionAllowed);
-        bool keyDown=(GetAsyncKeyState(VkControl)&0x8000)!=0;
+        bool controlDown=(GetAsyncKeyState(VkControl)&0x8000)!=0;
         bool selecting=(GetAsyncKeyState(0x01)&0x8000)!=0;
-        if(DateTime.UtcNow>=nextLayoutCheckUtc) { nextLayoutCheckUtc=DateTime.UtcNow.AddMilliseconds(250); if(layout.ObserveReset()) { FinishDrag(false); if(!displayedBounds.IsEmpty) ApplyDemoSnapshot(displayedBounds.Size); } }
-        if(draggingBox!=null && (!requested||!keyDown||!selecting||!draggingBox.Visible)) FinishDrag(true);
-        if(editing!=(requested&&keyDown)) { editing=requested&&keyDown; int style=GetWindowLong(Handle,-20); if(SetWindowLong(Handle,-20,editing ? style&~WsExTransparent : style|WsExTransparent)==0) throw new Win32Exception(Marshal.GetLastWin32Error(),"Could not change overlay mouse interaction"); foreach(PictureBox box in movableBoxes) box.Invalidate(); }
+        if(DateTime.UtcNow>=nextLayoutCheckUtc) { nextLayoutCheckUtc=DateTime.UtcNow.AddMilliseconds(250); if(layout.ObserveReset()) { FinishDrag(false); if(!displayedBounds.IsEmpty) ApplyLayout(displayedBounds.Size); } }
+        if(draggingBox!=null && (!requested||!controlDown||!selecting||!draggingBox.Visible)) FinishDrag(true);
+        if(editing!=(requested&&controlDown)) { editing=requested&&controlDown; int style=GetWindowLong(Handle,-20); if(SetWindowLong(Handle,-20,editing ? style&~WsExTransparent : style|WsExTransparent)==0) throw new Win32Exception(Marshal.GetLastWin32Error(),"Could not change overlay mouse interaction"); foreach(PictureBox box in movableBoxes) box.Invalidate(); }
         if(Opacity!=((halfAlpha&&!editing)?0.5:1)) Opacity=(halfAlpha&&!editing)?0.5:1;
         if(down!=tabWasDown) Program.TabLog((down?"TAB pressed":"TAB released")+"; league_foreground="+leagueForeground+"; game_available="+hasGame+"; overlay_ready="+ready);
         if(requested!=overlayWasRequested) Program.TabLog("overlay_requested="+requested+"; arena_allowed="+arenaSessionAllowed+"; league_foreground="+leagueForeground+"; game_available="+hasGame);
@@ -1012,7 +1012,7 @@ internal sealed partial class OverlayForm : Form {
         IntPtr leagueWindow=foreground; RECT frame; POINT origin=new POINT();
         if(!GetClientRect(leagueWindow,out frame) || !ClientToScreen(leagueWindow,ref origin)) throw new InvalidOperationException("Could not locate the League game client area");
         Rectangle bounds=new Rectangle(origin.X,origin.Y,frame.Right-frame.Left,frame.Bottom-frame.Top);
-        if(displayedBounds.Size!=bounds.Size) { FinishDrag(true); ApplyDemoSnapshot(bounds.Size); }
+        if(displayedBounds.Size!=bounds.Size) { FinishDrag(true); ApplyLayout(bounds.Size); }
         if(!Visible||displayedBounds!=bounds) { SetWindowPos(Handle,HwndTopmost,bounds.X,bounds.Y,bounds.Width,bounds.Height,SwpNoActivate|SwpShowWindow); displayedBounds=bounds; }
         displayedGame=leagueWindow;
         if(!Visible) Show();
@@ -1033,7 +1033,7 @@ internal sealed partial class OverlayForm : Form {
     private void FinishDrag(bool save) {
         if(draggingBox == null) return;
         if(save) layout.Save(Math.Min(6,Array.IndexOf(movableBoxes,draggingBox)),draggingBox.Bounds,displayedBounds.Size);
-        draggingBox.Capture=false; draggingBox.Invalidate(); draggingBox=null; ApplyDemoSnapshot(displayedBounds.Size);
+        draggingBox.Capture=false; draggingBox.Invalidate(); draggingBox=null; ApplyLayout(displayedBounds.Size);
     }
 
     private void UpdateCardVisibility(bool showPlayers,bool ready,bool showProjection,bool waiting) {
@@ -1376,7 +1376,7 @@ internal sealed partial class OverlayForm : Form {
         label.Font=font; old.Dispose();
     }
 
-    private void ApplyDemoSnapshot(Size size) {
+    private void ApplyLayout(Size size) {
         float scale=Math.Min(size.Width/1920f,size.Height/1080f); int top=(size.Height-(int)Math.Round(1080*scale))/2;
         int[] tops={357,483,609,357,483,609}; int boxWidth=(int)Math.Round(236*scale),boxHeight=(int)Math.Round(126*scale);
         for(int index=0;index<playerBoxes.Length;index++) playerBoxes[index].Bounds=layout.Place(index,new Rectangle(index<3 ? 0 : size.Width-boxWidth,top+(int)Math.Round(tops[index]*scale),boxWidth,boxHeight),size);
