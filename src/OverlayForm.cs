@@ -189,7 +189,7 @@ internal sealed partial class OverlayForm : Form {
         FormClosed+=delegate { inputTimer.Stop(); if(dataTimer!=null) dataTimer.Dispose(); if(captureTimer!=null) captureTimer.Dispose(); projectionWaitingBox.Image.Dispose(); overlayFonts.Dispose(); }; }
     protected override bool ShowWithoutActivation { get { return true; } }
     protected override void WndProc(ref Message message) { if(message.Msg==0x0021) { message.Result=new IntPtr(3); return; } base.WndProc(ref message); }
-    protected override void OnPaint(PaintEventArgs args) { base.OnPaint(args); if(!detectorDebug.Visible||detectorDebugBounds.IsEmpty) return; using(Pen pen=new Pen(detectorDebugAccepted?Color.LimeGreen:Color.Orange,Math.Max(2f,Width/960f))) { pen.DashStyle=detectorDebugAccepted?System.Drawing.Drawing2D.DashStyle.Solid:System.Drawing.Drawing2D.DashStyle.Dash; args.Graphics.DrawRectangle(pen,detectorDebugBounds); } }
+    protected override void OnPaint(PaintEventArgs args) { base.OnPaint(args); if(!detectorDebug.Visible||detectorDebugBounds.IsEmpty) return; using(Pen pen=new Pen(detectorDebugAccepted?Color.LimeGreen:Color.Orange,Math.Max(2f,Width/960f))) { pen.DashStyle=detectorDebugAccepted?DashStyle.Solid:DashStyle.Dash; args.Graphics.DrawRectangle(pen,detectorDebugBounds); } }
     protected override CreateParams CreateParams { get { CreateParams result=base.CreateParams; result.ExStyle|=(editing ? 0 : WsExTransparent)|WsExToolWindow|WsExLayered|WsExNoActivate; return result; } }
 
     private static DateTime? WindowProcessStart(IntPtr window) {
@@ -561,7 +561,7 @@ internal sealed partial class OverlayForm : Form {
             namedTeams=groups;
             if(partialMembership!=membership) {
                 partialMembership=membership;
-                visibleTeams=null; streamRoundPlayers=new object[0]; System.Threading.Interlocked.Increment(ref streamTabGeneration);
+                visibleTeams=null; streamRoundPlayers=new object[0]; Interlocked.Increment(ref streamTabGeneration);
             }
         }
     }
@@ -1227,7 +1227,7 @@ internal sealed partial class OverlayForm : Form {
         using(SolidBrush white=new SolidBrush(Color.FromArgb(244,247,250)))
         using(SolidBrush muted=new SolidBrush(Color.FromArgb(163,175,186)))
         using(SolidBrush gold=new SolidBrush(Color.FromArgb(233,196,106))) {
-            graphics.TextRenderingHint=System.Drawing.Text.TextRenderingHint.AntiAliasGridFit;
+            graphics.TextRenderingHint=TextRenderingHint.AntiAliasGridFit;
             graphics.DrawString(FitText(graphics,player.RiotId,nameFont,width-padding*2),nameFont,white,padding,20);
             string[] badges=player.Anonymous ? new string[0]
                 : player.Badges.Distinct().Where(key=>new[]{"pr","ot","tt","tht","vr","fb","ae","ag-ch","ag-gm","ag-m",
@@ -1271,7 +1271,7 @@ internal sealed partial class OverlayForm : Form {
         using(SolidBrush muted=new SolidBrush(Color.FromArgb(163,175,186)))
         using(SolidBrush gold=new SolidBrush(Color.FromArgb(233,196,106))){
             using(SolidBrush warningGold=new SolidBrush(Color.FromArgb(184,107,112))){
-            graphics.TextRenderingHint=System.Drawing.Text.TextRenderingHint.AntiAliasGridFit;
+            graphics.TextRenderingHint=TextRenderingHint.AntiAliasGridFit;
             DrawCentered(graphics,"VelneRel overlay is active",title,white,new RectangleF(24,30,792,48));
             DrawCentered(graphics,status,value,gold,new RectangleF(24,98,792,56));
             DrawCentered(graphics,detail,small,muted,new RectangleF(24,178,792,42));
@@ -1292,7 +1292,7 @@ internal sealed partial class OverlayForm : Form {
             using(SolidBrush green=new SolidBrush(Color.FromArgb(76,175,80)))
             using(SolidBrush red=new SolidBrush(Color.FromArgb(244,67,54)))
             using(SolidBrush impossible=new SolidBrush(Color.FromArgb(100,109,115))) {
-                graphics.TextRenderingHint=System.Drawing.Text.TextRenderingHint.AntiAliasGridFit;
+                graphics.TextRenderingHint=TextRenderingHint.AntiAliasGridFit;
                 DrawCentered(graphics,"If you place",title,white,new RectangleF(0,16,width,54));
                 for(int index=0;index<6;index++) {
                     int row=index%3,column=index/3;
@@ -1340,7 +1340,7 @@ internal sealed partial class OverlayForm : Form {
         Bitmap resized=new Bitmap(width,height,PixelFormat.Format32bppArgb);
         using(source)
         using(Graphics graphics=Graphics.FromImage(resized)) {
-            graphics.InterpolationMode=System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
+            graphics.InterpolationMode=InterpolationMode.HighQualityBicubic;
             graphics.DrawImage(source,0,0,width,height);
         }
         return resized;

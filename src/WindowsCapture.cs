@@ -69,13 +69,13 @@ internal static class WindowsCapture {
 
   internal static bool CanCaptureWithoutBorder { get { return BorderlessAllowed.Value; } }
 
-  internal static byte[] CapturePng(IntPtr window, System.Collections.Generic.Dictionary<string, object> evidence = null) {
-    if (evidence == null) { evidence = new System.Collections.Generic.Dictionary<string, object>(); }
+  internal static byte[] CapturePng(IntPtr window, Dictionary<string, object> evidence = null) {
+    if (evidence == null) { evidence = new Dictionary<string, object>(); }
     CheckCaptureAccess(evidence);
     return CaptureBorderlessPng(window, evidence);
   }
 
-  internal static void CheckCaptureAccess(System.Collections.Generic.Dictionary<string, object> evidence) {
+  internal static void CheckCaptureAccess(Dictionary<string, object> evidence) {
     evidence["stage"] = "capture-capabilities";
     evidence["borderlessPropertyAvailable"] = ApiInformation.IsPropertyPresent("Windows.Graphics.Capture.GraphicsCaptureSession", "IsBorderRequired");
     evidence["borderlessAccessApiAvailable"] = ApiInformation.IsMethodPresent("Windows.Graphics.Capture.GraphicsCaptureAccess", "RequestAccessAsync");
@@ -94,7 +94,7 @@ internal static class WindowsCapture {
   }
 
   [MethodImpl(MethodImplOptions.NoInlining)]
-  static byte[] CaptureBorderlessPng(IntPtr window, System.Collections.Generic.Dictionary<string, object> evidence) {
+  static byte[] CaptureBorderlessPng(IntPtr window, Dictionary<string, object> evidence) {
     var clock = Stopwatch.StartNew();
     evidence["stage"] = "create-capture-item";
     evidence["captureSupported"] = GraphicsCaptureSession.IsSupported();
