@@ -1313,14 +1313,14 @@ internal sealed partial class OverlayForm : Form {
         using(Image corner=Image.FromFile(Path.Combine(AssetDirectory(),"corner.png")))
         using(Image horizontal=Image.FromFile(Path.Combine(AssetDirectory(),"top-edge.png")))
         using(Image vertical=Image.FromFile(Path.Combine(AssetDirectory(),"side-edge.png")))
-        using(Bitmap topLeft=new Bitmap(corner))
-        using(Bitmap bottomLeft=new Bitmap(corner))
         using(Bitmap topRight=new Bitmap(corner))
+        using(Bitmap bottomLeft=new Bitmap(corner))
+        using(Bitmap bottomRight=new Bitmap(corner))
         using(Bitmap bottomEdge=new Bitmap(horizontal))
         using(Bitmap rightEdge=new Bitmap(vertical)) {
-            topLeft.RotateFlip(RotateFlipType.RotateNoneFlipX);
+            topRight.RotateFlip(RotateFlipType.RotateNoneFlipX);
             bottomLeft.RotateFlip(RotateFlipType.Rotate180FlipX);
-            topRight.RotateFlip(RotateFlipType.Rotate180FlipNone);
+            bottomRight.RotateFlip(RotateFlipType.Rotate180FlipNone);
             bottomEdge.RotateFlip(RotateFlipType.Rotate180FlipX);
             rightEdge.RotateFlip(RotateFlipType.RotateNoneFlipX);
             graphics.FillRectangle(panel,0,0,width,height);
@@ -1329,9 +1329,9 @@ internal sealed partial class OverlayForm : Form {
             graphics.DrawImage(vertical,new Rectangle(0,16,15,height-32));
             graphics.DrawImage(rightEdge,new Rectangle(width-15,16,15,height-32));
             graphics.DrawImage(corner,0,0);
-            graphics.DrawImage(topLeft,width-15,0);
+            graphics.DrawImage(topRight,width-15,0);
             graphics.DrawImage(bottomLeft,0,height-16);
-            graphics.DrawImage(topRight,width-15,height-16);
+            graphics.DrawImage(bottomRight,width-15,height-16);
         }
         return box;
     }
