@@ -18,8 +18,8 @@ partial class StreamConfiguration
         lock (gate)
         {
             settings = ReadSettings(directory);
-            string position = Path.Combine(directory, "obs-layout-v1.json");
-            custom = File.Exists(position) ? Validate(File.ReadAllText(position)) : null;
+            string file = Path.Combine(directory, "obs-layout-v1.json");
+            custom = File.Exists(file) ? Validate(File.ReadAllText(file)) : null;
         }
     }
     static string ReadSettings(string directory)
