@@ -94,7 +94,12 @@ class StreamSession
 
     internal void SuspendBroadcast()
     {
-        lock (gate) { if (!broadcasting || !tracking) return; tracking = false; Save(); }
+        lock (gate)
+        {
+            if (!broadcasting || !tracking) return;
+            foreach (Dictionary<string, object> row in ReadResults()) if (!excluded.Contains(Key(row) + "|" + row["matchId"])) eligible.Add(Key(row) + "|" + Convert.ToString(row["matchId"]).Split('_')[1]);
+            tracking = false; Save();
+        }
     }
 
     internal void Broadcast(bool live, bool newStream = false)
@@ -102,6 +107,7 @@ class StreamSession
         lock (gate)
         {
             if (live && (!broadcasting || newStream)) Reset();
+            if (live && !tracking) foreach (Dictionary<string, object> row in ReadResults()) if (!eligible.Contains(Key(row) + "|" + Convert.ToString(row["matchId"]).Split('_')[1])) excluded.Add(Key(row) + "|" + row["matchId"]);
             if (!live && tracking) foreach (Dictionary<string, object> row in ReadResults()) if (!excluded.Contains(Key(row) + "|" + row["matchId"])) eligible.Add(Key(row) + "|" + Convert.ToString(row["matchId"]).Split('_')[1]);
             if (broadcasting == live && tracking == live) return;
             broadcasting = tracking = live; Save();
