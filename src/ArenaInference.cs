@@ -46,7 +46,7 @@ internal sealed class ArenaInference
             string[] imageTeam = imageTeams[group.Key.team];
             int championCount = imageTeam.Count(champion => OverlayForm.ChampionSignature(new[] { champion }) == group.Key.champion);
             if (group.Count() <= championCount) continue;
-            foreach (var duplicate in group) { visiblePlayerTeams[duplicate.Key] = ""; diagnostics.Add(new { Index = duplicate.Key, Champion = duplicate.Value, Reason = "team-champion-capacity" }); }
+            foreach (var duplicate in group) { visiblePlayerTeams[duplicate.Key] = ""; diagnostics.Add(new { Index = duplicate.Key, Champion = players[duplicate.Key].Champion, Team = duplicate.Value, Reason = "team-champion-capacity" }); }
         }
         Program.GameLog("image-player-hints", new { Visible = visiblePlayerTeams.Count(hint => hint.Value.Length > 0), Diagnostics = diagnostics }); changed = true;
     }
